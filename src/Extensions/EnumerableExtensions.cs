@@ -53,8 +53,8 @@ public static class EnumerableExtensions
                 // and not cast to int.
                 if (properties[i].PropertyType.IsEnum)
                 {
-                    // The unboxing cast to int throws for enums whose underlying type is not int.
-                    values[i] = (int)properties[i].GetValue(item);
+                    // Converted rather than unboxed, so enums of any underlying type become int.
+                    values[i] = Convert.ToInt32(properties[i].GetValue(item));
                 }
                 else
                 {
