@@ -292,9 +292,9 @@ public abstract class SqlDataHelper
         }
         else
         {
-            // The caller's behavior flags are dropped on this branch, and an already open
-            // connection is left open after the reader closes.
-            return await command.ExecuteReaderAsync();
+            // The caller's behavior flags are kept, and an already open connection is left open
+            // after the reader closes.
+            return await command.ExecuteReaderAsync(behavior);
         }
     }
 
@@ -350,9 +350,6 @@ public abstract class SqlDataHelper
     /// <returns></returns>
     public virtual DataSet FillSet(SqlCommand command)
     {
-        // The command runs twice: once through FillTable with its result discarded, then again to
-        // fill the set.
-        FillTable(command);
         DataSet dS = new DataSet();
         SqlDataAdapter adpt = new SqlDataAdapter(command);
         adpt.Fill(dS);
@@ -419,9 +416,9 @@ public abstract class SqlDataHelper
             command.Connection.Close();
         }
 
-        // This is a direct cast, not a conversion: a DBNull result, or an int column read as long,
-        // throws InvalidCastException. An empty result gives default(T).
-        if (result is not null)
+        // This is a direct cast, not a conversion: an int column read as long throws
+        // InvalidCastException. An empty result or a database NULL gives default(T).
+        if (result is not null && result != DBNull.Value)
             return (T)result;
         else
             return default(T);

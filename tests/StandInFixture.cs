@@ -8,7 +8,7 @@ namespace CysaRio.Helpers.Data.Tests;
 
 /// <summary>
 /// Starts the SQL Server stand-in in-process on a free port, against the PostgreSQL that
-/// stubs/postgres.sh started (or SQLSERVER_POSTGRES).
+/// stubs/postgres.sh started (or SQLSERVER_POSTGRES), and makes the procedure the tests call.
 /// </summary>
 public class StandInFixture
 {
@@ -17,6 +17,8 @@ public class StandInFixture
         var server = new TdsServer(0, Environment.GetEnvironmentVariable("SQLSERVER_POSTGRES") ?? TdsServer.DefaultPostgres);
         server.Start();
         ConnectionString = $"Server=localhost,{server.Port};User Id=test;Password=test;Encrypt=False";
+        var helper = new TestHelper(ConnectionString);
+        helper.ExecuteNonQuery(helper.NewQuery("CREATE OR REPLACE PROCEDURE add_one(value int, INOUT result int) LANGUAGE plpgsql AS $$ BEGIN result := value + 1; END $$"));
     }
 
     public string ConnectionString { get; }
@@ -28,7 +30,8 @@ public class StandInCollection : ICollectionFixture<StandInFixture>
 }
 
 /// <summary>
-/// The concrete helper that a library's caller supplies.
+/// The concrete helper that a library's caller supplies; with no connection string it makes no
+/// connection.
 /// </summary>
 public class TestHelper : SqlDataHelper
 {
@@ -39,7 +42,8 @@ public class TestHelper : SqlDataHelper
 
     public override SqlConnection NewConnection(string connectionString)
     {
-        return new SqlConnection(string.IsNullOrEmpty(connectionString) ? ConnectionString : connectionString);
+        var text = string.IsNullOrEmpty(connectionString) ? ConnectionString : connectionString;
+        return string.IsNullOrEmpty(text) ? null : new SqlConnection(text);
     }
 
     public override SqlConnection NewConnection()
