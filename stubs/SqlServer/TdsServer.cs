@@ -102,9 +102,9 @@ internal class TdsSession
                     Send();
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ArgumentException || e is IndexOutOfRangeException)
             {
-                // The client went away.
+                // The client went away, or sent what the stand-in cannot read: the connection ends.
             }
         }
     }
@@ -452,12 +452,42 @@ internal class RpcParameter
         var type = request[pos++];
         if (type == 0xE7 || type == 0xA7)
         {
-            // 2-byte maximum and collation, then a 2-byte length in bytes, 0xFFFF for NULL.
-            var textLength = BitConverter.ToUInt16(request, pos + 7);
-            pos += 9;
+            // 2-byte maximum and collation, then a 2-byte length in bytes, 0xFFFF for NULL; for a
+            // maximum of 0xFFFF, (n)varchar(max), an 8-byte length (all ones for NULL), then chunks
+            // of a 4-byte length and the bytes, up to an empty one.
+            var max = BitConverter.ToUInt16(request, pos);
+            pos += 7;
+            var text = new MemoryStream();
+            bool isNull;
+            if (max != 0xFFFF)
+            {
+                var textLength = BitConverter.ToUInt16(request, pos);
+                isNull = textLength == 0xFFFF;
+                text.Write(request, pos + 2, isNull ? 0 : textLength);
+                pos += 2 + (int)text.Length;
+            }
+            else
+            {
+                isNull = BitConverter.ToUInt64(request, pos) == ulong.MaxValue;
+                pos += 8;
+                for (int chunk; !isNull && (chunk = BitConverter.ToInt32(request, pos)) > 0; pos += 4 + chunk)
+                {
+                    text.Write(request, pos + 4, chunk);
+                }
+                pos += isNull ? 0 : 4;
+            }
             p.Type = NpgsqlDbType.Text;
-            p.Value = textLength == 0xFFFF ? DBNull.Value : (type == 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(request, pos, textLength);
-            pos += textLength == 0xFFFF ? 0 : textLength;
+            p.Value = isNull ? DBNull.Value : (type == 0xE7 ? Encoding.Unicode : Encoding.Latin1).GetString(text.ToArray());
+            return p;
+        }
+        if (type == 0x63)
+        {
+            // ntext, as texts over 4000 characters come: 4-byte maximum, collation, 4-byte length.
+            var ntextLength = BitConverter.ToInt32(request, pos + 9);
+            pos += 13;
+            p.Type = NpgsqlDbType.Text;
+            p.Value = ntextLength < 0 ? DBNull.Value : Encoding.Unicode.GetString(request, pos, ntextLength);
+            pos += Math.Max(ntextLength, 0);
             return p;
         }
         if (type != 0x26 && type != 0x68 && type != 0x6D)
