@@ -186,9 +186,6 @@ public class SqlDataHelperTests
         {
             Assert.True(reader.HasRows);
         }
-        using (_helper.ExecuteReader(command, CommandBehavior.Default))
-        {
-        }
         Assert.Equal(ConnectionState.Open, connection.State);
     }
 

@@ -173,7 +173,7 @@ internal class TdsSession
     private void Batch(byte[] request)
     {
         var start = BitConverter.ToInt32(request, 0);
-        Execute(Encoding.Unicode.GetString(request, start, request.Length - start), new List<RpcParameter>(), null, 0xFD);
+        Execute(Encoding.Unicode.GetString(request, start, request.Length - start), new List<RpcParameter>(), false, 0xFD);
     }
 
     /// <summary>
@@ -212,12 +212,12 @@ internal class TdsSession
         if (procedure is null)
         {
             // sp_executesql's @stmt and @params come first, without names; Npgsql reads @name itself.
-            Execute((string)parameters[0].Value, parameters.Skip(2).ToList(), null, 0xFE);
+            Execute((string)parameters[0].Value, parameters.Skip(2).ToList(), false, 0xFE);
         }
         else
         {
             var arguments = parameters.Select(p => $"{p.Name.TrimStart('@')} => @{p.Name.TrimStart('@')}");
-            Execute($"CALL {procedure}({string.Join(", ", arguments)})", parameters, parameters, 0xFE);
+            Execute($"CALL {procedure}({string.Join(", ", arguments)})", parameters, true, 0xFE);
         }
     }
 
@@ -225,7 +225,7 @@ internal class TdsSession
     /// Runs the SQL on PostgreSQL and writes its result sets; for a procedure call, the row of
     /// INOUT values goes back as the output parameters' values instead.
     /// </summary>
-    private void Execute(string sql, List<RpcParameter> parameters, List<RpcParameter> procedure, byte done)
+    private void Execute(string sql, List<RpcParameter> parameters, bool procedure, byte done)
     {
         try
         {
@@ -242,19 +242,19 @@ internal class TdsSession
                     continue;
                 }
                 var types = Enumerable.Range(0, reader.FieldCount).Select(i => TypeInfo(reader.GetFieldType(i))).ToArray();
-                if (procedure is not null)
+                if (procedure)
                 {
                     reader.Read();
-                    for (var i = 0; i < procedure.Count; i++)
+                    for (var i = 0; i < parameters.Count; i++)
                     {
-                        var column = procedure[i].Output ? Enumerable.Range(0, reader.FieldCount).FirstOrDefault(c => string.Equals(reader.GetName(c), procedure[i].Name.TrimStart('@'), StringComparison.OrdinalIgnoreCase), -1) : -1;
+                        var column = parameters[i].Output ? Enumerable.Range(0, reader.FieldCount).FirstOrDefault(c => string.Equals(reader.GetName(c), parameters[i].Name.TrimStart('@'), StringComparison.OrdinalIgnoreCase), -1) : -1;
                         if (column < 0)
                         {
                             continue;
                         }
                         _w.Write((byte)0xAC);
                         _w.Write((ushort)i);
-                        ShortText(procedure[i].Name);
+                        ShortText(parameters[i].Name);
                         _w.Write((byte)0x01);
                         _w.Write(0);
                         _w.Write((ushort)0x0001);
