@@ -97,7 +97,7 @@ internal class TdsSession
                         case 0x01: Batch(request); break;
                         case 0x03: Rpc(request); break;
                         case 0x0E: TransactionRequest(request); break;
-                        default: Error($"TDS message type 0x{type:X2} is not supported"); Done(0xFD, 0x02, 0); break;
+                        default: Error($"TDS message type 0x{type:X2} is not supported", 0xFD); break;
                     }
                     Send();
                 }
@@ -205,8 +205,7 @@ internal class TdsSession
         }
         catch (NotSupportedException e)
         {
-            Error(e.Message);
-            Done(0xFE, 0x02, 0);
+            Error(e.Message, 0xFE);
             return;
         }
         if (procedure is null)
@@ -289,8 +288,7 @@ internal class TdsSession
         }
         catch (Exception e) when (e is NpgsqlException || e is InvalidCastException || e is NotSupportedException)
         {
-            Error(e is PostgresException pg ? pg.MessageText : e.Message);
-            Done(done, 0x02, 0);
+            Error(e is PostgresException pg ? pg.MessageText : e.Message, done);
         }
     }
 
@@ -327,8 +325,7 @@ internal class TdsSession
         }
         catch (NpgsqlException e)
         {
-            Error(e is PostgresException pg ? pg.MessageText : e.Message);
-            Done(0xFD, 0x02, 0);
+            Error(e is PostgresException pg ? pg.MessageText : e.Message, 0xFD);
         }
     }
 
@@ -410,17 +407,24 @@ internal class TdsSession
         _w.Write(oldValue);
     });
 
-    private void Error(string message) => Token(0xAA, () =>
+    /// <summary>
+    /// Writes an ERROR token and the DONE (or DONEPROC) token with the error bit that ends the reply.
+    /// </summary>
+    private void Error(string message, byte done)
     {
-        _w.Write(50000);
-        _w.Write((byte)1);
-        _w.Write((byte)16);
-        _w.Write((ushort)message.Length);
-        _w.Write(Encoding.Unicode.GetBytes(message));
-        ShortText("SQL Server stand-in");
-        ShortText("");
-        _w.Write(1);
-    });
+        Token(0xAA, () =>
+        {
+            _w.Write(50000);
+            _w.Write((byte)1);
+            _w.Write((byte)16);
+            _w.Write((ushort)message.Length);
+            _w.Write(Encoding.Unicode.GetBytes(message));
+            ShortText("SQL Server stand-in");
+            ShortText("");
+            _w.Write(1);
+        });
+        Done(done, 0x02, 0);
+    }
 
     private void Done(byte token, ushort status, long rows, ushort command = 0)
     {
