@@ -7,8 +7,13 @@ if ! command -v pg_ctlcluster >/dev/null; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
-read -r version cluster _ < <(pg_lsclusters -h)
-pg_ctlcluster "$version" "$cluster" status >/dev/null || pg_ctlcluster "$version" "$cluster" start
+read -r version cluster port _ _ data _ < <(pg_lsclusters -h)
+# A server that did not stop cleanly leaves its pid file, whose pid a new process may hold, so
+# whether the server answers decides; the stale pid file goes before it starts.
+if ! pg_isready -q -p "$port"; then
+    rm -f "$data/postmaster.pid"
+    pg_ctlcluster --skip-systemctl-redirect "$version" "$cluster" start
+fi
 user=$(id -un)
 if ! su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname = '$user'\"" | grep -q 1; then
     su postgres -c "createuser --superuser '$user'"
