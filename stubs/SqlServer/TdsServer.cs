@@ -288,7 +288,7 @@ internal class TdsSession
         }
         catch (Exception e) when (e is NpgsqlException || e is InvalidCastException || e is NotSupportedException)
         {
-            Error(e is PostgresException pg ? pg.MessageText : e.Message, done);
+            Error(e, done);
         }
     }
 
@@ -325,7 +325,7 @@ internal class TdsSession
         }
         catch (NpgsqlException e)
         {
-            Error(e is PostgresException pg ? pg.MessageText : e.Message, 0xFD);
+            Error(e, 0xFD);
         }
     }
 
@@ -425,6 +425,11 @@ internal class TdsSession
         });
         Done(done, 0x02, 0);
     }
+
+    /// <summary>
+    /// Reports a failed statement with PostgreSQL's own message text, without its SQLSTATE prefix.
+    /// </summary>
+    private void Error(Exception e, byte done) => Error(e is PostgresException pg ? pg.MessageText : e.Message, done);
 
     private void Done(byte token, ushort status, long rows, ushort command = 0)
     {
