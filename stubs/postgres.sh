@@ -8,10 +8,10 @@ if ! command -v pg_ctlcluster >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y postgresql
 fi
 read -r version cluster port _ _ data _ < <(pg_lsclusters -h)
-# A server that did not stop cleanly leaves its pid file, whose pid a new process may hold, so
-# whether the server answers decides; the stale pid file goes before it starts.
+# A server that did not stop cleanly leaves its pid file and socket lock file, whose pid a new
+# process may hold, so whether the server answers decides; the stale files go before it starts.
 if ! pg_isready -q -p "$port"; then
-    rm -f "$data/postmaster.pid"
+    rm -f "$data/postmaster.pid" "/var/run/postgresql/.s.PGSQL.$port.lock"
     pg_ctlcluster --skip-systemctl-redirect "$version" "$cluster" start
 fi
 user=$(id -un)
