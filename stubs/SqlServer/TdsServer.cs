@@ -215,7 +215,7 @@ internal class TdsSession
         }
         else
         {
-            var arguments = parameters.Select(p => $"{p.Name.TrimStart('@')} => @{p.Name.TrimStart('@')}");
+            var arguments = parameters.Select(p => $"{p.Argument} => @{p.Argument}");
             Execute($"CALL {procedure}({string.Join(", ", arguments)})", parameters, true, 0xFE);
         }
     }
@@ -231,7 +231,7 @@ internal class TdsSession
             using var command = new NpgsqlCommand(sql, _pg);
             foreach (var p in parameters)
             {
-                command.Parameters.Add(new NpgsqlParameter(p.Name.TrimStart('@'), p.Type) { Value = p.Value });
+                command.Parameters.Add(new NpgsqlParameter(p.Argument, p.Type) { Value = p.Value });
             }
             using var reader = command.ExecuteReader();
             do
@@ -246,7 +246,7 @@ internal class TdsSession
                     reader.Read();
                     for (var i = 0; i < parameters.Count; i++)
                     {
-                        var column = parameters[i].Output ? Enumerable.Range(0, reader.FieldCount).FirstOrDefault(c => string.Equals(reader.GetName(c), parameters[i].Name.TrimStart('@'), StringComparison.OrdinalIgnoreCase), -1) : -1;
+                        var column = parameters[i].Output ? Enumerable.Range(0, reader.FieldCount).FirstOrDefault(c => string.Equals(reader.GetName(c), parameters[i].Argument, StringComparison.OrdinalIgnoreCase), -1) : -1;
                         if (column < 0)
                         {
                             continue;
@@ -449,6 +449,11 @@ internal class RpcParameter
     public bool Output;
     public NpgsqlDbType Type;
     public object Value;
+
+    /// <summary>
+    /// The name without its '@', as PostgreSQL knows the argument and Npgsql the parameter.
+    /// </summary>
+    public string Argument => Name.TrimStart('@');
 
     /// <summary>
     /// Reads name, status, TYPE_INFO and value: intn, bitn, fltn and (n)varchar.
