@@ -333,12 +333,16 @@ public abstract class SqlDataHelper
         }
 
         SqlDataAdapter adpt = new SqlDataAdapter(command);
-        // If Fill throws, the connection this method opened is not closed.
-        adpt.Fill(data);
-
-        if (prevState != ConnectionState.Open)
+        try
         {
-            command.Connection.Close();
+            adpt.Fill(data);
+        }
+        finally
+        {
+            if (prevState != ConnectionState.Open)
+            {
+                command.Connection.Close();
+            }
         }
         return data;
     }
@@ -375,10 +379,17 @@ public abstract class SqlDataHelper
             command.Connection.Open();
         }
 
-        var result = await command.ExecuteScalarAsync();
-        if (prevState != ConnectionState.Open)
+        object result;
+        try
         {
-            command.Connection.Close();
+            result = await command.ExecuteScalarAsync();
+        }
+        finally
+        {
+            if (prevState != ConnectionState.Open)
+            {
+                command.Connection.Close();
+            }
         }
 
         // A result set with no rows gives null, which is mapped to DBNull.Value, so callers test
@@ -409,11 +420,17 @@ public abstract class SqlDataHelper
             command.Connection.Open();
         }
 
-        var result = await command.ExecuteScalarAsync();
-
-        if (prevState != ConnectionState.Open)
+        object result;
+        try
         {
-            command.Connection.Close();
+            result = await command.ExecuteScalarAsync();
+        }
+        finally
+        {
+            if (prevState != ConnectionState.Open)
+            {
+                command.Connection.Close();
+            }
         }
 
         // This is a direct cast, not a conversion: an int column read as long throws
@@ -445,11 +462,17 @@ public abstract class SqlDataHelper
             command.Connection.Open();
         }
 
-        // The affected-row count is discarded.
-        await command.ExecuteNonQueryAsync();
-        if (prevState != ConnectionState.Open)
+        try
         {
-            command.Connection.Close();
+            // The affected-row count is discarded.
+            await command.ExecuteNonQueryAsync();
+        }
+        finally
+        {
+            if (prevState != ConnectionState.Open)
+            {
+                command.Connection.Close();
+            }
         }
     }
     #endregion
@@ -469,21 +492,27 @@ public abstract class SqlDataHelper
         {
             command.Connection.Open();
         }
-        // Output parameter values are filled in only after execution, so they are read below and
-        // not before.
-        command.ExecuteNonQuery();
-        var output = new Dictionary<string, object>();
-        foreach (var name in parameterNames)
+        try
         {
-            // Each name must match a parameter on the command, or the indexer throws; a repeated
-            // name makes Add throw.
-            output.Add(name, command.Parameters[name].Value);
+            // Output parameter values are filled in only after execution, so they are read below and
+            // not before.
+            command.ExecuteNonQuery();
+            var output = new Dictionary<string, object>();
+            foreach (var name in parameterNames)
+            {
+                // Each name must match a parameter on the command, or the indexer throws; a repeated
+                // name makes Add throw.
+                output.Add(name, command.Parameters[name].Value);
+            }
+            return output;
         }
-        if (prevState != ConnectionState.Open)
+        finally
         {
-            command.Connection.Close();
+            if (prevState != ConnectionState.Open)
+            {
+                command.Connection.Close();
+            }
         }
-        return output;
     }
 
     /// <summary>
