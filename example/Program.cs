@@ -31,7 +31,7 @@ public class Person
 }
 
 /// <summary>
-/// Runs each job of the library once against the server in the first argument, else in
+/// Runs each operation of the library once against the server in the first argument, else in
 /// HELPERS_DATA_CONNECTION, else the SQL Server stand-in on localhost, 1433.
 /// </summary>
 public static class Program

@@ -59,7 +59,7 @@ public class SqlDataHelperTests
     [Fact]
     public void NewQueryRunsOnANewConnectionTheGivenOneOrTheTransactionsOne()
     {
-        var table = Table("query_jobs");
+        var table = Table("new_query");
         using var connection = _helper.NewConnection();
         connection.Open();
         using var transaction = connection.BeginTransaction();
@@ -105,7 +105,7 @@ public class SqlDataHelperTests
     [Fact]
     public void AddParameterSendsValuesNullAsNullAndBringsOutputBack()
     {
-        var table = Table("parameter_jobs");
+        var table = Table("add_parameter");
         var insert = _helper.NewQuery($"INSERT INTO {table} (id, name) VALUES (@id, @name)");
         _helper.AddParameter(insert, "@id").Value = 4;
         _helper.AddParameter(insert, "@name", SqlDbType.NVarChar).Value = "four";
@@ -121,7 +121,7 @@ public class SqlDataHelperTests
     [Fact]
     public void TransactionsCommitKeepsRowsAndRollbackDiscardsThem()
     {
-        var table = Table("transaction_jobs");
+        var table = Table("transactions");
         Assert.Throws<ArgumentNullException>(() => _helper.BeginTransaction());
         _helper.Connection = _helper.NewConnection();
 
@@ -148,7 +148,7 @@ public class SqlDataHelperTests
     [Fact]
     public async Task ExecuteReaderReadsRowsAndClosesTheConnectionItOpened()
     {
-        var table = Table("reader_jobs");
+        var table = Table("execute_reader");
         var command = _helper.NewQuery($"SELECT id FROM {table} ORDER BY id");
         var rows = new List<int>();
         using (var reader = _helper.ExecuteReader(command))
@@ -218,7 +218,7 @@ public class SqlDataHelperTests
     [Fact]
     public async Task ExecuteScalarGivesTheFirstValueDBNullForNoRowAndDefaultForNull()
     {
-        var table = Table("scalar_jobs");
+        var table = Table("execute_scalar");
 
         Assert.Equal("two", _helper.ExecuteScalar(WithId(_helper.NewQuery($"SELECT name FROM {table} WHERE id = @id"), 2)));
         Assert.Equal(DBNull.Value, await _helper.ExecuteScalarAsync(WithId(_helper.NewQuery($"SELECT name FROM {table} WHERE id = @id"), 9)));
@@ -230,7 +230,7 @@ public class SqlDataHelperTests
     [Fact]
     public async Task ExecuteNonQueryRunsAndLeavesTheConnectionAsItFoundIt()
     {
-        var table = Table("non_query_jobs");
+        var table = Table("execute_non_query");
         using var connection = _helper.NewConnection();
         connection.Open();
         var delete = WithId(_helper.NewQuery($"DELETE FROM {table} WHERE id = @id", connection), 1);
@@ -262,7 +262,7 @@ public class SqlDataHelperTests
     [Fact]
     public async Task FieldGivesTypedValuesByNameDefaultForNullAndThrowsForAnUnknownColumn()
     {
-        var table = Table("field_jobs");
+        var table = Table("field");
         using var reader = _helper.ExecuteReader(WithId(_helper.NewQuery($"SELECT id, name FROM {table} WHERE id >= @id ORDER BY id"), 2));
 
         Assert.True(reader.Read());
