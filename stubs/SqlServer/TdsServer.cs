@@ -63,7 +63,7 @@ internal class TdsSession
     private readonly TcpClient _client;
     private readonly NpgsqlConnection _pg;
     private readonly MemoryStream _reply = new MemoryStream();
-    private readonly BinaryWriter _w;
+    private readonly BinaryWriter _writer;
     private long _transaction;
     private long _lastTransaction;
 
@@ -71,7 +71,7 @@ internal class TdsSession
     {
         _client = client;
         _pg = new NpgsqlConnection(postgres);
-        _w = new BinaryWriter(_reply);
+        _writer = new BinaryWriter(_reply);
     }
 
     public void Run()
@@ -92,7 +92,7 @@ internal class TdsSession
                     }
                     switch (type)
                     {
-                        case 0x12: _w.Write(new byte[] { 0x01, 0x00, 0x06, 0x00, 0x01, 0xFF, 0x02 }); break;
+                        case 0x12: _writer.Write(new byte[] { 0x01, 0x00, 0x06, 0x00, 0x01, 0xFF, 0x02 }); break;
                         case 0x10: Login(); break;
                         case 0x01: Batch(request); break;
                         case 0x03: Rpc(request); break;
@@ -159,10 +159,10 @@ internal class TdsSession
         EnvChange(7, Collation, Array.Empty<byte>());
         Token(0xAD, () =>
         {
-            _w.Write((byte)1);
-            _w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
+            _writer.Write((byte)1);
+            _writer.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             ShortText("SQL Server stand-in");
-            _w.Write(new byte[] { 1, 0, 0, 0 });
+            _writer.Write(new byte[] { 1, 0, 0, 0 });
         });
         Done(0xFD, 0, 0);
     }
@@ -251,30 +251,30 @@ internal class TdsSession
                         {
                             continue;
                         }
-                        _w.Write((byte)0xAC);
-                        _w.Write((ushort)i);
+                        _writer.Write((byte)0xAC);
+                        _writer.Write((ushort)i);
                         ShortText(parameters[i].Name);
-                        _w.Write((byte)0x01);
-                        _w.Write(0);
-                        _w.Write((ushort)0x0001);
-                        _w.Write(types[column]);
+                        _writer.Write((byte)0x01);
+                        _writer.Write(0);
+                        _writer.Write((ushort)0x0001);
+                        _writer.Write(types[column]);
                         Value(types[column], reader.GetValue(column));
                     }
                     continue;
                 }
-                _w.Write((byte)0x81);
-                _w.Write((ushort)reader.FieldCount);
+                _writer.Write((byte)0x81);
+                _writer.Write((ushort)reader.FieldCount);
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
-                    _w.Write(0);
-                    _w.Write((ushort)0x0001);
-                    _w.Write(types[i]);
+                    _writer.Write(0);
+                    _writer.Write((ushort)0x0001);
+                    _writer.Write(types[i]);
                     ShortText(reader.GetName(i));
                 }
                 long rows = 0;
                 while (reader.Read())
                 {
-                    _w.Write((byte)0xD1);
+                    _writer.Write((byte)0xD1);
                     for (var i = 0; i < reader.FieldCount; i++)
                     {
                         Value(types[i], reader.GetValue(i));
@@ -352,35 +352,35 @@ internal class TdsSession
         {
             if (value is DBNull)
             {
-                _w.Write((ushort)0xFFFF);
+                _writer.Write((ushort)0xFFFF);
                 return;
             }
             var text = Encoding.Unicode.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
-            _w.Write((ushort)text.Length);
-            _w.Write(text);
+            _writer.Write((ushort)text.Length);
+            _writer.Write(text);
         }
         else if (value is DBNull)
         {
-            _w.Write((byte)0);
+            _writer.Write((byte)0);
         }
         else
         {
-            _w.Write(typeInfo[1]);
+            _writer.Write(typeInfo[1]);
             if (typeInfo[0] == 0x68)
-                _w.Write((bool)value);
+                _writer.Write((bool)value);
             else if (typeInfo[0] == 0x6D)
-                _w.Write(Convert.ToDouble(value));
+                _writer.Write(Convert.ToDouble(value));
             else if (typeInfo[1] == 8)
-                _w.Write(Convert.ToInt64(value));
+                _writer.Write(Convert.ToInt64(value));
             else
-                _w.Write(Convert.ToInt32(value));
+                _writer.Write(Convert.ToInt32(value));
         }
     }
 
     private void ShortText(string text)
     {
-        _w.Write((byte)text.Length);
-        _w.Write(Encoding.Unicode.GetBytes(text));
+        _writer.Write((byte)text.Length);
+        _writer.Write(Encoding.Unicode.GetBytes(text));
     }
 
     /// <summary>
@@ -388,23 +388,23 @@ internal class TdsSession
     /// </summary>
     private void Token(byte token, Action body)
     {
-        _w.Write(token);
+        _writer.Write(token);
         var start = _reply.Position;
-        _w.Write((ushort)0);
+        _writer.Write((ushort)0);
         body();
         var end = _reply.Position;
         _reply.Position = start;
-        _w.Write((ushort)(end - start - 2));
+        _writer.Write((ushort)(end - start - 2));
         _reply.Position = end;
     }
 
     private void EnvChange(byte type, byte[] newValue, byte[] oldValue) => Token(0xE3, () =>
     {
-        _w.Write(type);
-        _w.Write((byte)newValue.Length);
-        _w.Write(newValue);
-        _w.Write((byte)oldValue.Length);
-        _w.Write(oldValue);
+        _writer.Write(type);
+        _writer.Write((byte)newValue.Length);
+        _writer.Write(newValue);
+        _writer.Write((byte)oldValue.Length);
+        _writer.Write(oldValue);
     });
 
     /// <summary>
@@ -414,14 +414,14 @@ internal class TdsSession
     {
         Token(0xAA, () =>
         {
-            _w.Write(50000);
-            _w.Write((byte)1);
-            _w.Write((byte)16);
-            _w.Write((ushort)message.Length);
-            _w.Write(Encoding.Unicode.GetBytes(message));
+            _writer.Write(50000);
+            _writer.Write((byte)1);
+            _writer.Write((byte)16);
+            _writer.Write((ushort)message.Length);
+            _writer.Write(Encoding.Unicode.GetBytes(message));
             ShortText("SQL Server stand-in");
             ShortText("");
-            _w.Write(1);
+            _writer.Write(1);
         });
         Done(done, 0x02, 0);
     }
@@ -433,10 +433,10 @@ internal class TdsSession
 
     private void Done(byte token, ushort status, long rows, ushort command = 0)
     {
-        _w.Write(token);
-        _w.Write(status);
-        _w.Write(command);
-        _w.Write(rows);
+        _writer.Write(token);
+        _writer.Write(status);
+        _writer.Write(command);
+        _writer.Write(rows);
     }
 }
 
